@@ -15,6 +15,7 @@ namespace Toolbox
         private readonly NotifyIcon _notifyIcon;
         private readonly ContextMenuStrip _menu;
         private JotpadForm _jotpadForm;
+        private BackuperForm _backuperForm;
 
         internal ToolboxApplicationContext()
         {
@@ -45,6 +46,7 @@ namespace Toolbox
             encrypter.DropDownItems.Add("Decrypt a file...", null, delegate { ChooseFile("Choose a file to decrypt", AgeService.DecryptFileWithPrompt); });
             encrypter.DropDownItems.Add("Settings...", null, delegate { SettingsFormManager.ShowEncrypterSettings(null, ApplyShellIntegration); });
             _menu.Items.Add(encrypter);
+            _menu.Items.Add("Backuper", ToolboxIcons.CreateBackuperGlyph(), delegate { ShowBackuper(); });
             _menu.Items.Add(new ToolStripSeparator());
             _menu.Items.Add("About Toolbox...", null, delegate { ShowAbout(); });
             _menu.Items.Add("Exit", null, delegate { Exit(); });
@@ -59,6 +61,20 @@ namespace Toolbox
 
             _jotpadForm.Show();
             _jotpadForm.Activate();
+        }
+
+        /// <summary>
+        /// One Backuper window: a second click brings the open one forward.
+        /// </summary>
+        private void ShowBackuper()
+        {
+            if (_backuperForm == null || _backuperForm.IsDisposed)
+            {
+                _backuperForm = new BackuperForm();
+            }
+
+            _backuperForm.Show();
+            _backuperForm.Activate();
         }
 
         private static void ChooseFile(string title, Action<IWin32Window, string> run)
