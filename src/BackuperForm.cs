@@ -45,7 +45,7 @@ namespace Toolbox
             Font = new Font("Segoe UI", 9F);
 
             Controls.Add(CreateHeader("Backuper", "Back up folders to a local folder, a WinSCP site or Google Drive, by hand or on a schedule."));
-            _list = CreateList(new Size(932, 320), new[] { "Name", "Schedule", "Destination", "Last backup", "Next run", "Status" }, new[] { 170, 130, 130, 135, 135, 205 });
+            _list = CreateList(new Size(932, 320), new[] { "Name", "Schedule", "Destination", "Last backup", "Next run", "Status" }, new[] { 160, 120, 130, 135, 135, 210 });
             _list.SelectedIndexChanged += (sender, args) => UpdateButtons();
             _list.DoubleClick += (sender, args) => EditBackup(SelectedBackup);
             Controls.Add(_list);

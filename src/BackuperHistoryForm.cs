@@ -36,7 +36,7 @@ namespace Toolbox
             Font = new Font("Segoe UI", 9F);
 
             Controls.Add(BackuperForm.CreateHeader("History: " + backup.Name, "Verify a run or restore its files into a folder of your choice."));
-            _list = BackuperForm.CreateList(new Size(912, 264), new[] { "Started", "Completed", "Status", "Files", "Size", "Error", "Run path" }, new[] { 130, 130, 80, 60, 80, 180, 250 });
+            _list = BackuperForm.CreateList(new Size(912, 264), new[] { "Started", "Completed", "Status", "Files", "Size", "Error", "Run path" }, new[] { 140, 140, 75, 50, 70, 150, 260 });
             _list.SelectedIndexChanged += (sender, args) => UpdateButtons();
             Controls.Add(_list);
 
@@ -91,8 +91,8 @@ namespace Toolbox
             {
                 _list.Items.Add(new ListViewItem(new[]
                 {
-                    entry.StartedAt.ToString("g"),
-                    entry.CompletedAt.HasValue ? entry.CompletedAt.Value.ToString("g") : string.Empty,
+                    entry.StartedAt.ToString("G"),
+                    entry.CompletedAt.HasValue ? entry.CompletedAt.Value.ToString("G") : string.Empty,
                     entry.Status.ToString(),
                     entry.Files.ToString(),
                     BackuperService.FormatBytes(entry.SizeBytes),
