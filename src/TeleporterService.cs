@@ -75,7 +75,18 @@ namespace Toolbox
                     return;
                 }
 
-                _certificate = CreateServerCertificate();
+                try
+                {
+                    _certificate = CreateServerCertificate();
+                }
+                catch (Exception exception) when (exception is PlatformNotSupportedException || exception is TypeLoadException)
+                {
+                    // Mono 6.8 has no CertificateRequest (its type fails to load as
+                    // CreateServerCertificate is compiled), so the same certificate is built with
+                    // BouncyCastle instead.
+                    _certificate = TeleporterCertificateBuilder.CreateSelfSigned(DateTime.UtcNow.AddMinutes(-5), DateTime.UtcNow.AddDays(2));
+                }
+
                 // Port 0 lets the OS choose a free port. The chosen port is read back and
                 // advertised in each announcement.
                 _listener = new TcpListener(IPAddress.Any, 0);
