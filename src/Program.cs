@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace Toolbox
@@ -25,6 +26,8 @@ namespace Toolbox
                 case "--decrypt":
                     AgeService.DecryptFromShell(path);
                     return 0;
+                case "--teleport":
+                    return TeleporterForm.RunForPaths(args.Skip(1).ToArray());
                 case "--configure-teleporter-firewall":
                     return TeleporterFirewallService.ApplyRules() ? 0 : 1;
                 case "--run-due-backups":

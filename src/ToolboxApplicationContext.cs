@@ -15,6 +15,8 @@ namespace Toolbox
         private readonly NotifyIcon _notifyIcon;
         private readonly ContextMenuStrip _menu;
         private JotpadForm _jotpadForm;
+        private TeleporterService _teleporter;
+        private TeleporterForm _teleporterForm;
 
         internal ToolboxApplicationContext()
         {
@@ -29,6 +31,10 @@ namespace Toolbox
             };
 
             BackuperService.StartScheduler();
+            // Created here, on the UI thread, so its events arrive on it; offers are answered
+            // whether or not the window is open.
+            _teleporter = new TeleporterService();
+            _teleporter.IncomingTransferRequested += TeleporterForm.AskToReceive;
         }
 
         private void BuildMenu()
@@ -45,6 +51,7 @@ namespace Toolbox
             encrypter.DropDownItems.Add("Decrypt a file...", null, delegate { ChooseFile("Choose a file to decrypt", AgeService.DecryptFileWithPrompt); });
             encrypter.DropDownItems.Add("Settings...", null, delegate { SettingsFormManager.ShowEncrypterSettings(null, ApplyShellIntegration); });
             _menu.Items.Add(encrypter);
+            _menu.Items.Add("Teleporter", ToolboxIcons.CreateTeleporterGlyph(), delegate { ShowTeleporter(); });
             _menu.Items.Add(new ToolStripSeparator());
             _menu.Items.Add("About Toolbox...", null, delegate { ShowAbout(); });
             _menu.Items.Add("Exit", null, delegate { Exit(); });
@@ -59,6 +66,18 @@ namespace Toolbox
 
             _jotpadForm.Show();
             _jotpadForm.Activate();
+        }
+
+        private void ShowTeleporter()
+        {
+            if (_teleporterForm == null)
+            {
+                _teleporterForm = new TeleporterForm(_teleporter, null);
+                _teleporterForm.FormClosed += delegate { _teleporterForm = null; };
+                _teleporterForm.Show();
+            }
+
+            _teleporterForm.Activate();
         }
 
         private static void ChooseFile(string title, Action<IWin32Window, string> run)
@@ -107,6 +126,13 @@ namespace Toolbox
             }
 
             BackuperService.StopScheduler();
+            if (_teleporterForm != null)
+            {
+                _teleporterForm.Close();
+            }
+
+            _teleporter.Stop();
+            _teleporter.Dispose();
             _notifyIcon.Visible = false;
             _notifyIcon.Dispose();
             ExitThread();
