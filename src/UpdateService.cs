@@ -59,8 +59,8 @@ namespace Toolbox
 
     internal static class UpdateService
     {
-        private const string UpdateManifestUrl =
-            "https://www.example-tools.example/toolbox/downloads/latest.php";
+        private static string UpdateManifestUrl =>
+            Properties.Settings.Default.UpdateManifestUrl;
 
         private static readonly HttpClient HttpClient = CreateHttpClient();
 

@@ -224,6 +224,14 @@ namespace Toolbox.Properties
             set { this["JotpadTheme"] = value; }
         }
 
+        [UserScopedSetting]
+        [DefaultSettingValue("0001-01-01T00:00:00")]
+        public DateTime LastUpdateCheckUtc
+        {
+            get { return (DateTime)this["LastUpdateCheckUtc"]; }
+            set { this["LastUpdateCheckUtc"] = value; }
+        }
+
         [ApplicationScopedSetting]
         [DefaultSettingValue("https://accounts.google.com/o/oauth2/v2/auth")]
         public string GoogleAuthorizationUrl
@@ -243,6 +251,13 @@ namespace Toolbox.Properties
         public string GoogleDriveApiUrl
         {
             get { return (string)this["GoogleDriveApiUrl"]; }
+        }
+
+        [ApplicationScopedSetting]
+        [DefaultSettingValue("https://www.example-tools.example/toolbox/downloads/latest.php")]
+        public string UpdateManifestUrl
+        {
+            get { return (string)this["UpdateManifestUrl"]; }
         }
     }
 }
