@@ -29,6 +29,11 @@ namespace Toolbox
             };
 
             BackuperService.StartScheduler();
+            _notifyIcon.BalloonTipClicked += delegate { ShowAbout(); };
+            if (UpdateService.IsAutomaticUpdateCheckDue(Properties.Settings.Default.LastUpdateCheckUtc))
+            {
+                CheckForUpdateInBackground();
+            }
         }
 
         private void BuildMenu()
@@ -86,6 +91,27 @@ namespace Toolbox
             using (AboutForm form = new AboutForm(InstallUpdateAsync))
             {
                 form.ShowDialog();
+            }
+        }
+
+        /// <summary>
+        /// The weekly check only points the way: the balloon opens About, whose own check finds
+        /// the update. A failed check stays silent and is not stored, so the next start retries.
+        /// </summary>
+        private async void CheckForUpdateInBackground()
+        {
+            try
+            {
+                UpdateInfo update = await UpdateService.CheckForUpdateAsync(CancellationToken.None);
+                Properties.Settings.Default.LastUpdateCheckUtc = DateTime.UtcNow;
+                Properties.Settings.Default.Save();
+                if (update.IsNewer)
+                {
+                    _notifyIcon.ShowBalloonTip(10000, "Toolbox update", "Version " + update.LatestVersionText + " is available. Click here to open About.", ToolTipIcon.Info);
+                }
+            }
+            catch (Exception)
+            {
             }
         }
 
