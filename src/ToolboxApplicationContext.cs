@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -90,7 +91,10 @@ namespace Toolbox
         {
             using (AboutForm form = new AboutForm(InstallUpdateAsync))
             {
-                form.ShowDialog();
+                if (form.ShowDialog() == DialogResult.OK)
+                {
+                    Exit();
+                }
             }
         }
 
@@ -122,7 +126,9 @@ namespace Toolbox
         {
             UpdatePackage package = await UpdateService.DownloadInstallerAsync(update, token);
             UpdateService.StartUpdater(package, Process.GetCurrentProcess().Id, Application.ExecutablePath);
-            Exit();
+            // Under Mono, ExitThread inside About's modal loop leaves Toolbox running, so About
+            // closes with OK and ShowAbout exits once its loop has ended.
+            Application.OpenForms.OfType<AboutForm>().First().DialogResult = DialogResult.OK;
         }
 
         private void Exit()
