@@ -177,9 +177,10 @@ namespace Toolbox
         {
             Font previousFont = _editor.Font;
             // Out-of-range stored sizes are pulled into 9 to 32 pt, and the font being replaced is
-            // disposed only after the new one is in place.
+            // disposed only after the new one is in place. On the first call the editor still
+            // inherits the form's font, which the other labels use, so that one is kept.
             _editor.Font = new Font("Segoe UI", Clamp(Settings.Default.JotpadFontSize, 9, 32));
-            if (previousFont != null)
+            if (previousFont != null && previousFont != Font)
             {
                 previousFont.Dispose();
             }
@@ -398,9 +399,9 @@ namespace Toolbox
             string text = _editor.Text;
             int selectionStart = _editor.SelectionStart;
             int selectionEnd = selectionStart + _editor.SelectionLength;
-            // Math.Max stops the search from starting at -1 when the caret is at the very start of
-            // the text.
-            int lineStart = text.LastIndexOf('\n', Math.Max(0, selectionStart - 1)) + 1;
+            // With the caret at the very start, the line starts there: searching back from 0 would
+            // find a newline at 0 and put the start after the end of an empty first line.
+            int lineStart = selectionStart == 0 ? 0 : text.LastIndexOf('\n', selectionStart - 1) + 1;
             int lineEnd = text.IndexOf('\n', selectionEnd);
             if (lineEnd < 0)
             {
