@@ -1,5 +1,7 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -27,6 +29,7 @@ namespace Toolbox
                 ContextMenuStrip = _menu,
                 Visible = true
             };
+            _notifyIcon.MouseClick += NotifyIcon_MouseClick;
 
             BackuperService.StartScheduler();
         }
@@ -45,9 +48,83 @@ namespace Toolbox
             encrypter.DropDownItems.Add("Decrypt a file...", null, delegate { ChooseFile("Choose a file to decrypt", AgeService.DecryptFileWithPrompt); });
             encrypter.DropDownItems.Add("Settings...", null, delegate { SettingsFormManager.ShowEncrypterSettings(null, ApplyShellIntegration); });
             _menu.Items.Add(encrypter);
+            AddTrayLinkItems();
             _menu.Items.Add(new ToolStripSeparator());
             _menu.Items.Add("About Toolbox...", null, delegate { ShowAbout(); });
             _menu.Items.Add("Exit", null, delegate { Exit(); });
+        }
+
+        /// <summary>
+        /// Website icons not cached yet are fetched in the background; each item takes its icon
+        /// when it arrives, and the cache means the next rebuild needs no request.
+        /// </summary>
+        private void AddTrayLinkItems()
+        {
+            _menu.Items.Add(new ToolStripSeparator());
+            foreach (TrayLink link in TrayLinkService.LoadLinks().Where(item => item.IsVisible))
+            {
+                ToolStripMenuItem item = new ToolStripMenuItem(link.Name, TrayLinkService.LoadIcon(link), delegate { LaunchTrayLink(link); });
+                _menu.Items.Add(item);
+                if (link.Kind == TrayLinkKind.Website && !TrayLinkService.HasCachedWebsiteIcon(link))
+                {
+                    FetchTrayLinkIconAsync(item, link);
+                }
+            }
+
+            _menu.Items.Add("Tray links...", null, delegate { ShowTrayLinks(); });
+        }
+
+        private static async void FetchTrayLinkIconAsync(ToolStripMenuItem item, TrayLink link)
+        {
+            // The await resumes on the UI thread, where the item may be changed.
+            item.Image = await TrayLinkService.LoadWebsiteIconAsync(link);
+        }
+
+        private static void LaunchTrayLink(TrayLink link)
+        {
+            string error;
+            if (!TrayLinkService.TryLaunch(link, out error))
+            {
+                MessageBox.Show(error, "Tray link", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
+        }
+
+        private void ShowTrayLinks()
+        {
+            using (TrayLinksForm form = new TrayLinksForm(BuildMenu))
+            {
+                form.ShowDialog();
+            }
+        }
+
+        /// <summary>
+        /// With no left-click link, or one since deleted, a left click opens the menu as a right
+        /// click does. Windows' NotifyIcon has a private ShowContextMenu that places the menu and
+        /// lets it close on an outside click; Mono has none, so the menu is shown at the pointer.
+        /// </summary>
+        private void NotifyIcon_MouseClick(object sender, MouseEventArgs e)
+        {
+            if (e.Button != MouseButtons.Left)
+            {
+                return;
+            }
+
+            TrayLink link = TrayLinkService.FindLeftClickLink(Properties.Settings.Default.TrayLeftClickAction);
+            if (link != null)
+            {
+                LaunchTrayLink(link);
+                return;
+            }
+
+            MethodInfo showContextMenu = typeof(NotifyIcon).GetMethod("ShowContextMenu", BindingFlags.Instance | BindingFlags.NonPublic);
+            if (showContextMenu != null)
+            {
+                showContextMenu.Invoke(_notifyIcon, null);
+            }
+            else
+            {
+                _menu.Show(Control.MousePosition);
+            }
         }
 
         private void ShowJotpad()

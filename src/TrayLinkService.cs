@@ -215,6 +215,16 @@ namespace Toolbox
             return link == null ? string.Empty : LeftClickActionPrefix + link.Id;
         }
 
+        /// <summary>
+        /// The saved link whose action value matches, or null when none is set or the link was
+        /// deleted since, so the tray falls back to opening its menu.
+        /// </summary>
+        internal static TrayLink FindLeftClickLink(string actionValue)
+        {
+            if (string.IsNullOrWhiteSpace(actionValue)) return null;
+            return LoadLinks().FirstOrDefault(link => string.Equals(GetLeftClickActionValue(link), actionValue, StringComparison.OrdinalIgnoreCase));
+        }
+
         private static List<TrayLink> Deserialize(string json)
         {
             // Empty or unreadable settings give an empty list instead of throwing, which means bad

@@ -66,6 +66,14 @@ namespace Toolbox.Properties
 
         [UserScopedSetting]
         [DefaultSettingValue("")]
+        public string TrayLeftClickAction
+        {
+            get { return (string)this["TrayLeftClickAction"]; }
+            set { this["TrayLeftClickAction"] = value; }
+        }
+
+        [UserScopedSetting]
+        [DefaultSettingValue("")]
         public string BackuperBackupsJson
         {
             get { return (string)this["BackuperBackupsJson"]; }
