@@ -437,9 +437,9 @@ namespace Toolbox
             AddProfileCacheRoots(roots, Path.Combine(localAppData, "Google", "Chrome", "User Data"));
             AddProfileCacheRoots(roots, Path.Combine(localAppData, "Microsoft", "Edge", "User Data"));
             AddProfileCacheRoots(roots, Path.Combine(localAppData, "Mozilla", "Firefox", "Profiles"));
-            // The temp path and LocalAppData\Temp can resolve to the same folder. Removing
-            // duplicate roots here keeps files from being listed twice.
-            return roots.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            // The temp path and LocalAppData\Temp can resolve to the same folder, the first with a
+            // trailing separator and the second without, so roots are compared without it.
+            return roots.Select(root => root.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
 
         private static void AddProfileCacheRoots(List<string> roots, string profileRoot)
@@ -464,7 +464,7 @@ namespace Toolbox
         private static string[] GetUserFileRoots()
         {
             var userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            return new[]
+            var roots = new[]
             {
                 Environment.GetFolderPath(Environment.SpecialFolder.Desktop),
                 Environment.GetFolderPath(Environment.SpecialFolder.Personal),
@@ -473,6 +473,8 @@ namespace Toolbox
                 Environment.GetFolderPath(Environment.SpecialFolder.MyVideos),
                 Environment.GetFolderPath(Environment.SpecialFolder.MyMusic)
             }.Where(path => !string.IsNullOrWhiteSpace(path)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+            // Under Mono Personal is the home folder itself, which holds the others: a root inside another is walked with it, not twice.
+            return roots.Where(root => !roots.Any(other => root.StartsWith(other.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))).ToArray();
         }
 
         private static List<string> CollectFiles(IEnumerable<string> roots, CancellationToken token)
@@ -572,7 +574,8 @@ namespace Toolbox
         {
             try
             {
-                var root = Path.GetPathRoot(Environment.SystemDirectory);
+                // Mono leaves SystemDirectory empty (GetPathRoot throws on ""): the temp path's drive stands in.
+                var root = Path.GetPathRoot(string.IsNullOrEmpty(Environment.SystemDirectory) ? Path.GetTempPath() : Environment.SystemDirectory);
                 if (!string.IsNullOrWhiteSpace(root))
                 {
                     var drive = new DriveInfo(root);

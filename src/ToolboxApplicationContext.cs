@@ -15,6 +15,7 @@ namespace Toolbox
         private readonly NotifyIcon _notifyIcon;
         private readonly ContextMenuStrip _menu;
         private JotpadForm _jotpadForm;
+        private CleanerForm _cleanerForm;
 
         internal ToolboxApplicationContext()
         {
@@ -45,6 +46,7 @@ namespace Toolbox
             encrypter.DropDownItems.Add("Decrypt a file...", null, delegate { ChooseFile("Choose a file to decrypt", AgeService.DecryptFileWithPrompt); });
             encrypter.DropDownItems.Add("Settings...", null, delegate { SettingsFormManager.ShowEncrypterSettings(null, ApplyShellIntegration); });
             _menu.Items.Add(encrypter);
+            _menu.Items.Add("Cleaner", null, delegate { ShowCleaner(); });
             _menu.Items.Add(new ToolStripSeparator());
             _menu.Items.Add("About Toolbox...", null, delegate { ShowAbout(); });
             _menu.Items.Add("Exit", null, delegate { Exit(); });
@@ -59,6 +61,21 @@ namespace Toolbox
 
             _jotpadForm.Show();
             _jotpadForm.Activate();
+        }
+
+        /// <summary>
+        /// One Cleaner window at a time: the menu brings the open one forward.
+        /// </summary>
+        private void ShowCleaner()
+        {
+            if (_cleanerForm == null)
+            {
+                _cleanerForm = new CleanerForm();
+                _cleanerForm.FormClosed += delegate { _cleanerForm = null; };
+            }
+
+            _cleanerForm.Show();
+            _cleanerForm.Activate();
         }
 
         private static void ChooseFile(string title, Action<IWin32Window, string> run)
