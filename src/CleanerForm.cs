@@ -160,6 +160,12 @@ namespace Toolbox
                 _progressLabel.Text = "The scan failed: " + exception.Message;
             }
 
+            // Closing the window stops the scan; by the time it ends the controls are gone.
+            if (IsDisposed)
+            {
+                return;
+            }
+
             SetIdle(_scanButton, "Start scan", ToolboxIcons.CreateCleanerStartGlyph());
             RebuildGrid();
         }
@@ -170,7 +176,7 @@ namespace Toolbox
         /// </summary>
         private void ScanProgress(CleanerCategoryProgress report)
         {
-            if (_cancellation == null)
+            if (_cancellation == null || IsDisposed)
             {
                 return;
             }
@@ -185,6 +191,11 @@ namespace Toolbox
 
         private void ShowProgress(CleanerCategoryProgress report)
         {
+            if (IsDisposed)
+            {
+                return;
+            }
+
             _progressBar.IsMarquee = report.Total == 0;
             _progressBar.Value = report.Total == 0 ? 0 : (int)(100L * report.Completed / report.Total);
             _progressLabel.Text = report.Message;
@@ -234,6 +245,11 @@ namespace Toolbox
             catch (Exception exception)
             {
                 _progressLabel.Text = "Cleaning failed: " + exception.Message;
+            }
+
+            if (IsDisposed)
+            {
+                return;
             }
 
             // Only files that are really gone leave the list; a file that could not be deleted
