@@ -2174,7 +2174,7 @@ namespace Toolbox
         /// Any parse error yields default(T), and callers treat null as empty or invalid. A corrupt
         /// settings value therefore loads as an empty list.
         /// </summary>
-        private static T Deserialize<T>(string json)
+        internal static T Deserialize<T>(string json)
         {
             if (string.IsNullOrWhiteSpace(json))
             {
@@ -2195,7 +2195,7 @@ namespace Toolbox
             }
         }
 
-        private static string Serialize<T>(T value)
+        internal static string Serialize<T>(T value)
         {
             DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(T));
             using (MemoryStream stream = new MemoryStream())

@@ -224,6 +224,18 @@ namespace Toolbox.Properties
             set { this["JotpadTheme"] = value; }
         }
 
+        /// <summary>
+        /// Google Drive refresh tokens by destination Id, each protected by BackuperSecretStore,
+        /// because BackuperDestination has no field for a secret.
+        /// </summary>
+        [UserScopedSetting]
+        [DefaultSettingValue("")]
+        public string BackuperGoogleDriveTokens
+        {
+            get { return (string)this["BackuperGoogleDriveTokens"]; }
+            set { this["BackuperGoogleDriveTokens"] = value; }
+        }
+
         [ApplicationScopedSetting]
         [DefaultSettingValue("https://accounts.google.com/o/oauth2/v2/auth")]
         public string GoogleAuthorizationUrl
