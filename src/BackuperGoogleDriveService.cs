@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -202,9 +203,7 @@ namespace Toolbox
                 });
                 try
                 {
-                    using (Process.Start(new ProcessStartInfo(address) { UseShellExecute = true }))
-                    {
-                    }
+                    OpenBrowser(address);
                 }
                 catch (Exception exception)
                 {
@@ -241,6 +240,27 @@ namespace Toolbox
                 stored[destination.Id] = BackuperSecretStore.Protect(tokens.RefreshToken);
                 Properties.Settings.Default.BackuperGoogleDriveTokens = BackuperService.Serialize(stored);
                 return answer;
+            }
+        }
+
+        /// <summary>
+        /// Mono 6 cannot shell-execute an address on Linux (mono/mono#19836: "Cannot find the
+        /// specified file"), so there the browser is opened through xdg-open, which is what
+        /// shell execution would have run.
+        /// </summary>
+        private static void OpenBrowser(string address)
+        {
+            try
+            {
+                using (Process.Start(new ProcessStartInfo(address) { UseShellExecute = true }))
+                {
+                }
+            }
+            catch (Win32Exception) when (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                using (Process.Start(new ProcessStartInfo("xdg-open", "\"" + address + "\"") { UseShellExecute = false }))
+                {
+                }
             }
         }
 
