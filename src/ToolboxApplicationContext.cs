@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -29,6 +30,11 @@ namespace Toolbox
             };
 
             BackuperService.StartScheduler();
+            _notifyIcon.BalloonTipClicked += delegate { ShowAbout(); };
+            if (UpdateService.IsAutomaticUpdateCheckDue(Properties.Settings.Default.LastUpdateCheckUtc))
+            {
+                CheckForUpdateInBackground();
+            }
         }
 
         private void BuildMenu()
@@ -85,7 +91,31 @@ namespace Toolbox
         {
             using (AboutForm form = new AboutForm(InstallUpdateAsync))
             {
-                form.ShowDialog();
+                if (form.ShowDialog() == DialogResult.OK)
+                {
+                    Exit();
+                }
+            }
+        }
+
+        /// <summary>
+        /// The weekly check only points the way: the balloon opens About, whose own check finds
+        /// the update. A failed check stays silent and is not stored, so the next start retries.
+        /// </summary>
+        private async void CheckForUpdateInBackground()
+        {
+            try
+            {
+                UpdateInfo update = await UpdateService.CheckForUpdateAsync(CancellationToken.None);
+                Properties.Settings.Default.LastUpdateCheckUtc = DateTime.UtcNow;
+                Properties.Settings.Default.Save();
+                if (update.IsNewer)
+                {
+                    _notifyIcon.ShowBalloonTip(10000, "Toolbox update", "Version " + update.LatestVersionText + " is available. Click here to open About.", ToolTipIcon.Info);
+                }
+            }
+            catch (Exception)
+            {
             }
         }
 
@@ -96,7 +126,9 @@ namespace Toolbox
         {
             UpdatePackage package = await UpdateService.DownloadInstallerAsync(update, token);
             UpdateService.StartUpdater(package, Process.GetCurrentProcess().Id, Application.ExecutablePath);
-            Exit();
+            // Under Mono, ExitThread inside About's modal loop leaves Toolbox running, so About
+            // closes with OK and ShowAbout exits once its loop has ended.
+            Application.OpenForms.OfType<AboutForm>().First().DialogResult = DialogResult.OK;
         }
 
         private void Exit()
