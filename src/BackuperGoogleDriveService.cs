@@ -30,7 +30,7 @@ namespace Toolbox
         /// protects the code exchange.
         /// </summary>
         private const string BuiltInClientId = "toolbox-backuper.apps.googleusercontent.com";
-        private const string NotSignedInMessage = "This Google Drive destination is not signed in. Edit it and click Connect.";
+        private const string NotSignedInMessage = "Not signed in to Google Drive: click Connect in the destination.";
         private const string FolderMimeType = "application/vnd.google-apps.folder";
         private static readonly TimeSpan SignInTimeout = TimeSpan.FromMinutes(5);
         /// <summary>
@@ -419,7 +419,7 @@ namespace Toolbox
                 }
                 catch (HttpRequestException exception)
                 {
-                    throw new InvalidOperationException("Google could not be reached at " + new Uri(address).GetLeftPart(UriPartial.Authority) + ": " + exception.GetBaseException().Message);
+                    throw new InvalidOperationException("Cannot reach Google at " + new Uri(address).Authority + " (" + exception.GetBaseException().Message + ").");
                 }
 
                 using (response)
@@ -455,7 +455,7 @@ namespace Toolbox
             TokenResponse tokenError = BackuperService.Deserialize<TokenResponse>(body);
             if (tokenError != null && tokenError.Error == "invalid_grant")
             {
-                return "The Google Drive sign-in has expired or was revoked. Edit the destination and click Connect again.";
+                return "Google Drive sign-in expired or was revoked: click Connect again.";
             }
 
             if (tokenError != null && !string.IsNullOrEmpty(tokenError.Error))
