@@ -25,6 +25,7 @@ namespace Toolbox
     {
         private static Timer _scheduler;
         private static bool _schedulerStopping;
+        private static DateTime? _lastSchedulerPass;
 
         internal static event EventHandler BackupsChanged;
 
@@ -386,10 +387,11 @@ namespace Toolbox
                     return candidate > now ? candidate : GetNextMonthlyFromDate(now.AddMonths(1), Math.Max(1, Math.Min(31, backup.ScheduleDay)), time);
                 }
 
-                // Daily and Weekdays with no previous run go to today at the scheduled time if it
-                // has not passed, otherwise to the next day at that time.
+                // Daily with no previous run goes to today at the scheduled time if it has not
+                // passed, otherwise to the next day at that time; Weekdays then skips a weekend.
                 DateTime firstRun = now.Date.Add(time);
-                return firstRun >= now ? firstRun : GetNextRunFromDate(backup, firstRun.AddDays(1));
+                firstRun = firstRun >= now ? firstRun : GetNextRunFromDate(backup, firstRun.AddDays(1));
+                return backup.ScheduleKind == BackuperScheduleKind.Weekdays ? GetNextWeekday(firstRun, time) : firstRun;
             }
 
             switch (backup.ScheduleKind)
@@ -1173,6 +1175,11 @@ namespace Toolbox
                 }
 
                 DateTime now = DateTime.Now;
+                // A backup that never ran is due once its first slot has come since the previous
+                // pass, looking back at least one minute: --run-due-backups is a fresh process
+                // each minute, and a pass turned away by the gate does not move this on.
+                DateTime since = _lastSchedulerPass < now.AddMinutes(-1) ? _lastSchedulerPass.Value : now.AddMinutes(-1);
+                _lastSchedulerPass = now;
                 List<Task<BackuperRunResult>> runningBackups = new List<Task<BackuperRunResult>>();
                 foreach (BackuperDefinition backup in backups)
                 {
@@ -1184,7 +1191,7 @@ namespace Toolbox
                         continue;
                     }
 
-                    DateTime? nextRun = GetNextRun(backup, now);
+                    DateTime? nextRun = GetNextRun(backup, backup.LastRunAt.HasValue ? now : since);
                     if (nextRun.HasValue && nextRun.Value <= now)
                     {
                         BackuperDestination destination = FindDestination(destinations, backup.DestinationId);
