@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -16,6 +17,7 @@ namespace Toolbox
     /// </summary>
     internal static class BackuperNotificationService
     {
+        private static readonly List<Task> PendingSends = new List<Task>();
         private static readonly HttpClient HttpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
 
         internal static Task NotifyAsync(BackuperDefinition backup, BackuperRunResult result)
@@ -36,12 +38,34 @@ namespace Toolbox
                     SizeBytes = result.SizeBytes,
                     Message = result.Message ?? string.Empty
                 };
-                return SendAllAsync(payload);
+                Task sending = SendAllAsync(payload);
+                lock (PendingSends)
+                {
+                    PendingSends.RemoveAll(delegate(Task send) { return send.IsCompleted; });
+                    PendingSends.Add(sending);
+                }
+
+                return sending;
             }
             catch (Exception)
             {
                 return Task.FromResult(0);
             }
+        }
+
+        /// <summary>
+        /// --run-due-backups exits as soon as its runs end, which would cut off the sends that
+        /// RunBackupAsync does not wait for. Sends never fault, and each channel times out.
+        /// </summary>
+        internal static void WaitForPendingSends()
+        {
+            Task[] pending;
+            lock (PendingSends)
+            {
+                pending = PendingSends.ToArray();
+            }
+
+            Task.WaitAll(pending);
         }
 
         private static async Task SendAllAsync(BackuperNotificationPayload payload)

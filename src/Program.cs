@@ -28,7 +28,9 @@ namespace Toolbox
                 case "--configure-teleporter-firewall":
                     return TeleporterFirewallService.ApplyRules() ? 0 : 1;
                 case "--run-due-backups":
-                    return BackuperService.RunDueBackupsOnceAsync().GetAwaiter().GetResult() ? 0 : 1;
+                    bool succeeded = BackuperService.RunDueBackupsOnceAsync().GetAwaiter().GetResult();
+                    BackuperNotificationService.WaitForPendingSends();
+                    return succeeded ? 0 : 1;
             }
 
             Application.Run(new ToolboxApplicationContext());

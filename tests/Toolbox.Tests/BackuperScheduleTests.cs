@@ -42,14 +42,31 @@ namespace Toolbox.Tests
         }
 
         [Fact]
-        public void RunDueBackupsSwitchExitsZeroAfterRunningADueBackup()
+        public void RunDueBackupsSwitchExitsZeroAfterRunningADueBackupAndItsNotification()
         {
+            string url;
+            HttpListener listener = Listen(out url);
             SaveBackups(Backup("Hourly", BackuperScheduleKind.Hourly, DateTime.Now));
+            Settings.Default.BackuperNotificationsEnabled = true;
+            bool answered = false;
+            listener.GetContextAsync().ContinueWith(delegate(Task<HttpListenerContext> request)
+            {
+                System.Threading.Thread.Sleep(500);
+                answered = true;
+                request.Result.Response.Close();
+            });
+            try
+            {
+                Assert.Equal(0, Program.Main(new[] { "--run-due-backups" }));
 
-            Assert.Equal(0, Program.Main(new[] { "--run-due-backups" }));
-
-            Assert.Equal(BackuperRunStatus.Completed, BackuperService.LoadBackups()[0].History.Single().Status);
-            SaveBackups();
+                Assert.True(answered, "the process would exit before the webhook was sent");
+                Assert.Equal(BackuperRunStatus.Completed, BackuperService.LoadBackups()[0].History.Single().Status);
+            }
+            finally
+            {
+                listener.Close();
+                SaveBackups();
+            }
         }
 
         [Fact]
@@ -84,16 +101,8 @@ namespace Toolbox.Tests
         [Fact]
         public async Task NotifyAsyncPostsTheWebhookPayloadOnlyWhenNotificationsAreOn()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/hook/";
-            probe.Stop();
-            HttpListener listener = new HttpListener();
-            listener.Prefixes.Add(url);
-            listener.Start();
-            Settings.Default.BackuperSmtpServer = string.Empty;
-            Settings.Default.BackuperSlackWebhook = string.Empty;
-            Settings.Default.BackuperWebhookUrl = BackuperSecretStore.Protect(url);
+            string url;
+            HttpListener listener = Listen(out url);
             BackuperDefinition backup = new BackuperDefinition { Name = "Docs" };
             BackuperRunResult result = new BackuperRunResult { Succeeded = true, Files = 3, SizeBytes = 1234, Message = "Backup completed." };
             try
@@ -116,8 +125,25 @@ namespace Toolbox.Tests
             {
                 listener.Close();
                 Settings.Default.BackuperNotificationsEnabled = false;
-                Settings.Default.BackuperWebhookUrl = string.Empty;
             }
+        }
+
+        /// <summary>
+        /// A webhook receiver on a free port of 127.0.0.1, set as the only notification channel.
+        /// </summary>
+        private static HttpListener Listen(out string url)
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/hook/";
+            probe.Stop();
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            Settings.Default.BackuperSmtpServer = string.Empty;
+            Settings.Default.BackuperSlackWebhook = string.Empty;
+            Settings.Default.BackuperWebhookUrl = BackuperSecretStore.Protect(url);
+            return listener;
         }
 
         /// <summary>
