@@ -1,5 +1,7 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -15,6 +17,10 @@ namespace Toolbox
         private readonly NotifyIcon _notifyIcon;
         private readonly ContextMenuStrip _menu;
         private JotpadForm _jotpadForm;
+        private BackuperForm _backuperForm;
+        private CleanerForm _cleanerForm;
+        private TeleporterService _teleporter;
+        private TeleporterForm _teleporterForm;
 
         internal ToolboxApplicationContext()
         {
@@ -27,8 +33,19 @@ namespace Toolbox
                 ContextMenuStrip = _menu,
                 Visible = true
             };
+            _notifyIcon.MouseClick += NotifyIcon_MouseClick;
 
             BackuperService.StartScheduler();
+            _notifyIcon.BalloonTipClicked += delegate { ShowAbout(); };
+            if (UpdateService.IsAutomaticUpdateCheckDue(Properties.Settings.Default.LastUpdateCheckUtc))
+            {
+                CheckForUpdateInBackground();
+            }
+
+            // Created here, on the UI thread, so its events arrive on it; offers are answered
+            // whether or not the window is open.
+            _teleporter = new TeleporterService();
+            _teleporter.IncomingTransferRequested += TeleporterForm.AskToReceive;
         }
 
         private void BuildMenu()
@@ -45,9 +62,86 @@ namespace Toolbox
             encrypter.DropDownItems.Add("Decrypt a file...", null, delegate { ChooseFile("Choose a file to decrypt", AgeService.DecryptFileWithPrompt); });
             encrypter.DropDownItems.Add("Settings...", null, delegate { SettingsFormManager.ShowEncrypterSettings(null, ApplyShellIntegration); });
             _menu.Items.Add(encrypter);
+            _menu.Items.Add("Backuper", ToolboxIcons.CreateBackuperGlyph(), delegate { ShowBackuper(); });
+            _menu.Items.Add("Cleaner", null, delegate { ShowCleaner(); });
+            _menu.Items.Add("Teleporter", ToolboxIcons.CreateTeleporterGlyph(), delegate { ShowTeleporter(); });
+            AddTrayLinkItems();
             _menu.Items.Add(new ToolStripSeparator());
             _menu.Items.Add("About Toolbox...", null, delegate { ShowAbout(); });
             _menu.Items.Add("Exit", null, delegate { Exit(); });
+        }
+
+        /// <summary>
+        /// Website icons not cached yet are fetched in the background; each item takes its icon
+        /// when it arrives, and the cache means the next rebuild needs no request.
+        /// </summary>
+        private void AddTrayLinkItems()
+        {
+            _menu.Items.Add(new ToolStripSeparator());
+            foreach (TrayLink link in TrayLinkService.LoadLinks().Where(item => item.IsVisible))
+            {
+                ToolStripMenuItem item = new ToolStripMenuItem(link.Name, TrayLinkService.LoadIcon(link), delegate { LaunchTrayLink(link); });
+                _menu.Items.Add(item);
+                if (link.Kind == TrayLinkKind.Website && !TrayLinkService.HasCachedWebsiteIcon(link))
+                {
+                    FetchTrayLinkIconAsync(item, link);
+                }
+            }
+
+            _menu.Items.Add("Tray links...", null, delegate { ShowTrayLinks(); });
+        }
+
+        private static async void FetchTrayLinkIconAsync(ToolStripMenuItem item, TrayLink link)
+        {
+            // The await resumes on the UI thread, where the item may be changed.
+            item.Image = await TrayLinkService.LoadWebsiteIconAsync(link);
+        }
+
+        private static void LaunchTrayLink(TrayLink link)
+        {
+            string error;
+            if (!TrayLinkService.TryLaunch(link, out error))
+            {
+                MessageBox.Show(error, "Tray link", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
+        }
+
+        private void ShowTrayLinks()
+        {
+            using (TrayLinksForm form = new TrayLinksForm(BuildMenu))
+            {
+                form.ShowDialog();
+            }
+        }
+
+        /// <summary>
+        /// With no left-click link, or one since deleted, a left click opens the menu as a right
+        /// click does. Windows' NotifyIcon has a private ShowContextMenu that places the menu and
+        /// lets it close on an outside click; Mono has none, so the menu is shown at the pointer.
+        /// </summary>
+        private void NotifyIcon_MouseClick(object sender, MouseEventArgs e)
+        {
+            if (e.Button != MouseButtons.Left)
+            {
+                return;
+            }
+
+            TrayLink link = TrayLinkService.FindLeftClickLink(Properties.Settings.Default.TrayLeftClickAction);
+            if (link != null)
+            {
+                LaunchTrayLink(link);
+                return;
+            }
+
+            MethodInfo showContextMenu = typeof(NotifyIcon).GetMethod("ShowContextMenu", BindingFlags.Instance | BindingFlags.NonPublic);
+            if (showContextMenu != null)
+            {
+                showContextMenu.Invoke(_notifyIcon, null);
+            }
+            else
+            {
+                _menu.Show(Control.MousePosition);
+            }
         }
 
         private void ShowJotpad()
@@ -59,6 +153,47 @@ namespace Toolbox
 
             _jotpadForm.Show();
             _jotpadForm.Activate();
+        }
+
+        /// <summary>
+        /// One Backuper window: a second click brings the open one forward.
+        /// </summary>
+        private void ShowBackuper()
+        {
+            if (_backuperForm == null || _backuperForm.IsDisposed)
+            {
+                _backuperForm = new BackuperForm();
+            }
+
+            _backuperForm.Show();
+            _backuperForm.Activate();
+        }
+
+        /// <summary>
+        /// One Cleaner window at a time: the menu brings the open one forward.
+        /// </summary>
+        private void ShowCleaner()
+        {
+            if (_cleanerForm == null)
+            {
+                _cleanerForm = new CleanerForm();
+                _cleanerForm.FormClosed += delegate { _cleanerForm = null; };
+            }
+
+            _cleanerForm.Show();
+            _cleanerForm.Activate();
+        }
+
+        private void ShowTeleporter()
+        {
+            if (_teleporterForm == null)
+            {
+                _teleporterForm = new TeleporterForm(_teleporter, null);
+                _teleporterForm.FormClosed += delegate { _teleporterForm = null; };
+                _teleporterForm.Show();
+            }
+
+            _teleporterForm.Activate();
         }
 
         private static void ChooseFile(string title, Action<IWin32Window, string> run)
@@ -85,7 +220,31 @@ namespace Toolbox
         {
             using (AboutForm form = new AboutForm(InstallUpdateAsync))
             {
-                form.ShowDialog();
+                if (form.ShowDialog() == DialogResult.OK)
+                {
+                    Exit();
+                }
+            }
+        }
+
+        /// <summary>
+        /// The weekly check only points the way: the balloon opens About, whose own check finds
+        /// the update. A failed check stays silent and is not stored, so the next start retries.
+        /// </summary>
+        private async void CheckForUpdateInBackground()
+        {
+            try
+            {
+                UpdateInfo update = await UpdateService.CheckForUpdateAsync(CancellationToken.None);
+                Properties.Settings.Default.LastUpdateCheckUtc = DateTime.UtcNow;
+                Properties.Settings.Default.Save();
+                if (update.IsNewer)
+                {
+                    _notifyIcon.ShowBalloonTip(10000, "Toolbox update", "Version " + update.LatestVersionText + " is available. Click here to open About.", ToolTipIcon.Info);
+                }
+            }
+            catch (Exception)
+            {
             }
         }
 
@@ -96,7 +255,9 @@ namespace Toolbox
         {
             UpdatePackage package = await UpdateService.DownloadInstallerAsync(update, token);
             UpdateService.StartUpdater(package, Process.GetCurrentProcess().Id, Application.ExecutablePath);
-            Exit();
+            // Under Mono, ExitThread inside About's modal loop leaves Toolbox running, so About
+            // closes with OK and ShowAbout exits once its loop has ended.
+            Application.OpenForms.OfType<AboutForm>().First().DialogResult = DialogResult.OK;
         }
 
         private void Exit()
@@ -107,6 +268,13 @@ namespace Toolbox
             }
 
             BackuperService.StopScheduler();
+            if (_teleporterForm != null)
+            {
+                _teleporterForm.Close();
+            }
+
+            _teleporter.Stop();
+            _teleporter.Dispose();
             _notifyIcon.Visible = false;
             _notifyIcon.Dispose();
             ExitThread();
