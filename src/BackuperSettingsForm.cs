@@ -48,7 +48,11 @@ namespace Toolbox
                 Value = Math.Max(1, Math.Min(100, Properties.Settings.Default.BackuperUserPriority))
             };
             Controls.Add(_priorityInput);
-            Controls.Add(CreateLabel("Higher values favor backups; lower values yield more often to user activity.", new Point(142, 127), Color.FromArgb(100, 116, 139)));
+            // Wrapped before the scheduler box at x=410, which one long line would cover.
+            Label priorityHint = CreateLabel("Higher values favor backups; lower values yield more often to user activity.", new Point(142, 120), Color.FromArgb(100, 116, 139));
+            priorityHint.AutoSize = false;
+            priorityHint.Size = new Size(262, 40);
+            Controls.Add(priorityHint);
             _taskSchedulerInput = new CheckBox
             {
                 AutoSize = true,
@@ -148,13 +152,14 @@ namespace Toolbox
             try
             {
                 // Settings are saved before the scheduler is applied. If Apply fails, only the
-                // scheduler flag is rolled back and saved again. The other changes stay saved and
-                // the dialog stays open.
+                // scheduler flag and its box are rolled back and saved again. The other changes
+                // stay saved and the dialog stays open.
                 Properties.Settings.Default.Save();
                 string error;
                 if (!BackuperTaskSchedulerService.Apply(_taskSchedulerInput.Checked, out error))
                 {
                     Properties.Settings.Default.BackuperTaskSchedulerEnabled = previousTaskScheduler;
+                    _taskSchedulerInput.Checked = previousTaskScheduler;
                     Properties.Settings.Default.Save();
                     MessageBox.Show(this, error, "Backuper Settings", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
