@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
-using System.ComponentModel;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -203,7 +201,7 @@ namespace Toolbox
                 });
                 try
                 {
-                    OpenBrowser(address);
+                    ShellLauncher.Open(address);
                 }
                 catch (Exception exception)
                 {
@@ -240,27 +238,6 @@ namespace Toolbox
                 stored[destination.Id] = BackuperSecretStore.Protect(tokens.RefreshToken);
                 Properties.Settings.Default.BackuperGoogleDriveTokens = BackuperService.Serialize(stored);
                 return answer;
-            }
-        }
-
-        /// <summary>
-        /// Mono 6 cannot shell-execute an address on Linux (mono/mono#19836: "Cannot find the
-        /// specified file"), so there the browser is opened through xdg-open, which is what
-        /// shell execution would have run.
-        /// </summary>
-        private static void OpenBrowser(string address)
-        {
-            try
-            {
-                using (Process.Start(new ProcessStartInfo(address) { UseShellExecute = true }))
-                {
-                }
-            }
-            catch (Win32Exception) when (Environment.OSVersion.Platform == PlatformID.Unix)
-            {
-                using (Process.Start(new ProcessStartInfo("xdg-open", "\"" + address + "\"") { UseShellExecute = false }))
-                {
-                }
             }
         }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -199,7 +198,7 @@ namespace Toolbox
             try
             {
                 // Shell execute opens URLs in the default browser and lets .lnk shortcuts resolve.
-                Process.Start(new ProcessStartInfo(link.Target) { UseShellExecute = true });
+                ShellLauncher.Open(link.Target);
                 return true;
             }
             catch (Exception ex)
