@@ -205,18 +205,21 @@ namespace Toolbox
 
         private void PopulateSchedule()
         {
+            // Each control's change handler copies every schedule control into _working, so the
+            // controls are filled from a copy taken before the first of them changes.
+            var stored = _working.Clone();
             for (var index = 0; index < _scheduleInput.Items.Count; index++)
             {
-                if (((ScheduleOption)_scheduleInput.Items[index]).Kind == _working.ScheduleKind) { _scheduleInput.SelectedIndex = index; break; }
+                if (((ScheduleOption)_scheduleInput.Items[index]).Kind == stored.ScheduleKind) { _scheduleInput.SelectedIndex = index; break; }
             }
             // ScheduleTimeMinutes counts minutes since midnight, 0–1439. For example, 120 is 2:00
             // AM.
-            _timeInput.Value = DateTime.Today.AddMinutes(Math.Max(0, Math.Min(1439, _working.ScheduleTimeMinutes)));
+            _timeInput.Value = DateTime.Today.AddMinutes(Math.Max(0, Math.Min(1439, stored.ScheduleTimeMinutes)));
             // Both pickers are clamped from the same ScheduleDay. A monthly day of 15 puts
             // Saturday (6) in the day combo, and a weekly 0 shows as 1 in the month picker.
-            _dayInput.SelectedIndex = Math.Max(0, Math.Min(6, _working.ScheduleDay));
-            _monthDayInput.Value = Math.Max(1, Math.Min(31, _working.ScheduleDay));
-            _everyHoursInput.Value = Math.Max(1, Math.Min(168, _working.EveryHours));
+            _dayInput.SelectedIndex = Math.Max(0, Math.Min(6, stored.ScheduleDay));
+            _monthDayInput.Value = Math.Max(1, Math.Min(31, stored.ScheduleDay));
+            _everyHoursInput.Value = Math.Max(1, Math.Min(168, stored.EveryHours));
             _retentionInput.Value = Math.Max(1, Math.Min(999, _working.RetentionCount));
             _enabledInput.Checked = _working.Enabled;
             _compressInput.Checked = _working.CompressBackup;

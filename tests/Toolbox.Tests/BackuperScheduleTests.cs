@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading.Tasks;
 using Toolbox;
 using Toolbox.Properties;
@@ -38,6 +39,28 @@ namespace Toolbox.Tests
                 DateTime next = BackuperService.GetNextRun(backup, now).Value;
                 Assert.True(next >= now && next.DayOfWeek != DayOfWeek.Saturday && next.DayOfWeek != DayOfWeek.Sunday, now + " gave " + next);
                 Assert.True(next - now < TimeSpan.FromDays(3.1), now + " gave " + next);
+            }
+        }
+
+        [Fact]
+        public void DefinitionFormSavedUnchangedKeepsTheStoredSchedule()
+        {
+            SaveBackups();
+            BackuperDefinition weekly = Backup("Weekly", BackuperScheduleKind.Weekly, new DateTime(2026, 1, 7, 15, 18, 0));
+            weekly.ScheduleDay = 3;
+            BackuperDefinition everyHours = Backup("Every", BackuperScheduleKind.EveryNHours, new DateTime(2026, 1, 7, 1, 1, 0));
+            foreach (BackuperDefinition stored in new[] { weekly, everyHours })
+            {
+                stored.EveryHours = 12;
+                using (BackuperDefinitionForm form = new BackuperDefinitionForm(stored))
+                {
+                    typeof(BackuperDefinitionForm).GetMethod("Save_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { null, EventArgs.Empty });
+
+                    Assert.Equal(stored.ScheduleKind, form.Definition.ScheduleKind);
+                    Assert.Equal(stored.ScheduleDay, form.Definition.ScheduleDay);
+                    Assert.Equal(stored.ScheduleTimeMinutes, form.Definition.ScheduleTimeMinutes);
+                    Assert.Equal(stored.EveryHours, form.Definition.EveryHours);
+                }
             }
         }
 
