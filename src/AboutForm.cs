@@ -121,7 +121,7 @@ namespace Toolbox
 
             _downloadUpdateButton = new Button
             {
-                Text = "Download & Install Update",
+                Text = "Download && Install Update",
                 Location = new Point(160, 281),
                 Size = new Size(145, 28),
                 Enabled = false,
@@ -289,13 +289,7 @@ namespace Toolbox
         {
             try
             {
-                // UseShellExecute is required to open a URL in the default browser. Without it,
-                // Process.Start would try to run the URL as an executable.
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
-                {
-                    FileName = WebsiteUrl,
-                    UseShellExecute = true
-                });
+                ShellLauncher.Open(WebsiteUrl);
             }
             catch (Exception ex)
             {

@@ -117,8 +117,7 @@ namespace Toolbox
         {
             try
             {
-                ProcessStartInfo startInfo = new ProcessStartInfo(AgeReleasesUrl) { UseShellExecute = true };
-                Process.Start(startInfo);
+                ShellLauncher.Open(AgeReleasesUrl);
             }
             catch (Exception ex)
             {

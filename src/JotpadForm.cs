@@ -357,7 +357,7 @@ namespace Toolbox
             {
                 // The link text is handed to the shell as given, so its registered handler
                 // (usually the default browser) opens it.
-                Process.Start(new ProcessStartInfo { FileName = e.LinkText, UseShellExecute = true });
+                ShellLauncher.Open(e.LinkText);
             }
             catch (Exception error)
             {

@@ -67,7 +67,7 @@ namespace Toolbox
                 // An existing file is left untouched. A new file gets only the header, so the
                 // viewer opens an empty table.
                 if (!File.Exists(FilePath)) File.WriteAllText(FilePath, Header + Environment.NewLine, new UTF8Encoding(false));
-                Process.Start(new ProcessStartInfo { FileName = FilePath, UseShellExecute = true });
+                ShellLauncher.Open(FilePath);
                 error = string.Empty;
                 return true;
             }
