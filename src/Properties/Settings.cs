@@ -236,7 +236,9 @@ namespace Toolbox.Properties
         [DefaultSettingValue("0001-01-01T00:00:00")]
         public DateTime LastUpdateCheckUtc
         {
-            get { return (DateTime)this["LastUpdateCheckUtc"]; }
+            // The value is stored as text with no zone, so it reads back Unspecified; it was
+            // written as UTC.
+            get { return DateTime.SpecifyKind((DateTime)this["LastUpdateCheckUtc"], DateTimeKind.Utc); }
             set { this["LastUpdateCheckUtc"] = value; }
         }
 

@@ -92,6 +92,28 @@ namespace Toolbox.Tests
             }
         }
 
+        [Fact]
+        public void AutomaticCheck_IsNotDueAfterACheckSavedAndReloadedWestOfUtc()
+        {
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "America/New_York");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Assert.True(TimeZoneInfo.Local.BaseUtcOffset < TimeSpan.Zero, "the test must run west of UTC");
+                Settings.Default.LastUpdateCheckUtc = DateTime.UtcNow;
+                Settings.Default.Save();
+                Settings.Default.Reload();
+
+                Assert.False(UpdateService.IsAutomaticUpdateCheckDue(Settings.Default.LastUpdateCheckUtc));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
+        }
+
         private static async Task<UpdateInfo> CheckAsync(string manifest)
         {
             using (HttpListener server = Serve(Encoding.UTF8.GetBytes(manifest), out string url))
