@@ -186,7 +186,7 @@ namespace Toolbox
             _passwordUppercaseInput = CreateCheckBox("A-Z", new Point(18, 153), true);
             _passwordLowercaseInput = CreateCheckBox("a-z", new Point(134, 153), true);
             _passwordNumbersInput = CreateCheckBox("0-9", new Point(250, 153), true);
-            _passwordSpecialsInput = CreateCheckBox("!@#$%^&*", new Point(366, 153), true);
+            _passwordSpecialsInput = CreateCheckBox("!@#$%^&&*", new Point(366, 153), true);
             card.Controls.Add(_passwordUppercaseInput);
             card.Controls.Add(_passwordLowercaseInput);
             card.Controls.Add(_passwordNumbersInput);
