@@ -35,6 +35,11 @@ namespace Toolbox
         /// </summary>
         private bool _testPassed;
         /// <summary>
+        /// Counts field edits, provider changes and mode toggles, so a test that was still running
+        /// when one of them came cannot pass the changed values.
+        /// </summary>
+        private int _editCount;
+        /// <summary>
         /// This selects the Google Drive mode that uses the user's own OAuth credentials JSON
         /// instead of the built-in sign-in. Populate infers it from a stored ClientPath, and the
         /// advanced link toggles it.
@@ -199,7 +204,7 @@ namespace Toolbox
         private void Populate(BackuperDestination destination)
         {
             // A new destination gets a fresh Id in "N" format, 32 hex digits with no dashes.
-            // ReadDestination later reads back only Id and ClientPath from Destination.
+            // ReadDestination later reads back only Id from Destination.
             BackuperDestination source = destination == null
                 ? new BackuperDestination
                 {
@@ -256,8 +261,9 @@ namespace Toolbox
 
         private void DirtyControl_Changed(object sender, EventArgs e)
         {
-            // Any edit invalidates the earlier test. Without this, Save would store values that
-            // were never tested.
+            // Any edit invalidates the earlier test, and one still running. Without this, Save would
+            // store values that were never tested.
+            _editCount++;
             _testPassed = false;
             _saveButton.Enabled = false;
             _testLabel.ForeColor = Color.FromArgb(100, 116, 139);
@@ -338,8 +344,15 @@ namespace Toolbox
 
             try
             {
-                // This tests a snapshot of the fields taken at click time.
+                // This tests a snapshot of the fields taken at click time. A result that arrives
+                // after an edit is dropped, and the edit's message stays.
+                int editCount = _editCount;
                 BackuperDestinationTestResult result = await BackuperService.TestDestinationAsync(ReadDestination(), CancellationToken.None);
+                if (editCount != _editCount)
+                {
+                    return;
+                }
+
                 _testPassed = result.Succeeded;
                 _testLabel.ForeColor = result.Succeeded ? Color.FromArgb(22, 101, 52) : Color.FromArgb(185, 28, 28);
                 _testLabel.Text = result.Message;
@@ -471,11 +484,9 @@ namespace Toolbox
                 RemoteFolder = isLocal ? string.Empty : _remoteFolderInput.Text.Trim(),
                 Username = string.Empty,
                 Port = 0,
-                ClientPath = isLocal
+                ClientPath = isLocal || isGoogle && !_advancedGoogleMode
                     ? string.Empty
-                    : isGoogle && !_advancedGoogleMode
-                        ? Destination.ClientPath ?? string.Empty
-                        : _clientPathInput.Text.Trim(),
+                    : _clientPathInput.Text.Trim(),
                 GoogleDriveFolderId = isGoogle ? _remoteFolderInput.Text.Trim() : string.Empty
             };
         }

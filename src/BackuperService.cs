@@ -729,7 +729,7 @@ namespace Toolbox
                 string relativePath = GetBackupRelativePath(item.SourceRoot, item.Path);
                 // Files land under <run>\<source folder name>\<relative path>. A drive-root source
                 // such as "C:\" has an empty file name, so it uses the folder "Backup".
-                string destinationFile = Path.Combine(runPath, MakeSafeName(Path.GetFileName(item.SourceRoot)), relativePath);
+                string destinationFile = Path.Combine(runPath, item.SourceFolderName, relativePath);
                 Directory.CreateDirectory(Path.GetDirectoryName(destinationFile));
                 File.Copy(item.Path, destinationFile, true);
                 processedBytes += item.Length;
@@ -771,7 +771,7 @@ namespace Toolbox
                         token.ThrowIfCancellationRequested();
                         BackupFile file = files[index];
                         string relativePath = GetBackupRelativePath(file.SourceRoot, file.Path);
-                        string entryName = MakeSafeName(Path.GetFileName(file.SourceRoot)) + "/" + relativePath;
+                        string entryName = file.SourceFolderName + "/" + relativePath;
                         entryName = entryName.Replace('\\', '/');
                         // ZIP entry names use forward slashes. The first segment is the source
                         // folder's name, e.g. "Docs/sub/a.txt", which restore keeps as a folder.
@@ -908,15 +908,24 @@ namespace Toolbox
         private static List<BackupFile> EnumerateFiles(BackuperDefinition backup, CancellationToken token)
         {
             List<BackupFile> files = new List<BackupFile>();
+            HashSet<string> sourceFolderNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (BackuperSource source in backup.Sources.Where(delegate(BackuperSource item) { return item.Enabled && !string.IsNullOrWhiteSpace(item.Path); }))
             {
                 string sourceRoot = Path.GetFullPath(source.Path);
+                // Sources with the same folder name, such as C:\A\Docs and D:\Docs, get "Docs" and
+                // "Docs (2)" in the run, so neither overwrites the other's files.
+                string sourceFolderName = MakeSafeName(Path.GetFileName(sourceRoot));
+                for (int number = 2; !sourceFolderNames.Add(sourceFolderName); number++)
+                {
+                    sourceFolderName = MakeSafeName(Path.GetFileName(sourceRoot)) + " (" + number + ")";
+                }
+
                 foreach (string file in Directory.EnumerateFiles(sourceRoot, "*", SearchOption.AllDirectories))
                 {
                     token.ThrowIfCancellationRequested();
                     try
                     {
-                        files.Add(new BackupFile { Path = file, SourceRoot = sourceRoot, Length = new FileInfo(file).Length });
+                        files.Add(new BackupFile { Path = file, SourceRoot = sourceRoot, SourceFolderName = sourceFolderName, Length = new FileInfo(file).Length });
                     }
                     catch (IOException)
                     {
@@ -2222,12 +2231,14 @@ namespace Toolbox
         }
 
         /// <summary>
-        /// One file picked for a run, with its source root and its size at enumeration time.
+        /// One file picked for a run, with its source root, that source's folder in the run and its
+        /// size at enumeration time.
         /// </summary>
         private sealed class BackupFile
         {
             internal string Path { get; set; }
             internal string SourceRoot { get; set; }
+            internal string SourceFolderName { get; set; }
             internal long Length { get; set; }
         }
 

@@ -395,30 +395,36 @@ namespace Toolbox
                     foreach (var subKeyName in root.GetSubKeyNames())
                     {
                         token.ThrowIfCancellationRequested();
-                        using (var key = root.OpenSubKey(subKeyName))
+                        // An entry that cannot be opened or whose size is not a number is passed over;
+                        // the other apps under this root are still listed.
+                        try
                         {
-                            var name = Convert.ToString(key == null ? null : key.GetValue("DisplayName"));
-                            if (string.IsNullOrWhiteSpace(name)) continue;
-                            // EstimatedSize is stored in kilobytes, so 2,048 becomes 2,097,152
-                            // bytes below. A negative value counts as zero.
-                            var size = Convert.ToInt64(key.GetValue("EstimatedSize", 0));
-                            // A missing publisher converts to an empty string, so the key becomes
-                            // "name|".
-                            var id = name + "|" + Convert.ToString(key.GetValue("Publisher"));
-                            if (!apps.ContainsKey(id))
+                            using (var key = root.OpenSubKey(subKeyName))
                             {
-                                apps[id] = new CleanerItem
+                                var name = Convert.ToString(key == null ? null : key.GetValue("DisplayName"));
+                                if (string.IsNullOrWhiteSpace(name)) continue;
+                                // EstimatedSize is stored in kilobytes, so 2,048 becomes 2,097,152
+                                // bytes below. A negative value counts as zero.
+                                var size = Convert.ToInt64(key.GetValue("EstimatedSize", 0));
+                                // A missing publisher converts to an empty string, so the key becomes
+                                // "name|".
+                                var id = name + "|" + Convert.ToString(key.GetValue("Publisher"));
+                                if (!apps.ContainsKey(id))
                                 {
-                                    Name = name,
-                                    FullPath = Convert.ToString(key.GetValue("InstallLocation")),
-                                    SizeBytes = Math.Max(0, size) * 1024,
-                                    LastWriteTime = DateTime.MinValue,
-                                    CanDelete = false,
-                                    IsSelected = false,
-                                    Details = "Review in Windows Apps & features to uninstall safely."
-                                };
+                                    apps[id] = new CleanerItem
+                                    {
+                                        Name = name,
+                                        FullPath = Convert.ToString(key.GetValue("InstallLocation")),
+                                        SizeBytes = Math.Max(0, size) * 1024,
+                                        LastWriteTime = DateTime.MinValue,
+                                        CanDelete = false,
+                                        IsSelected = false,
+                                        Details = "Review in Windows Apps & features to uninstall safely."
+                                    };
+                                }
                             }
                         }
+                        catch (Exception) { }
                     }
                 }
             }

@@ -313,10 +313,15 @@ namespace Toolbox
 
                             using (var input = new FileStream(file.FullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, BufferSize, true))
                             {
+                                // A file that grew since the manifest was built (a log still being
+                                // written) is sent up to its declared length; one that shrank
+                                // fails the transfer, as the receiver waits for the missing bytes.
+                                var remaining = file.Length;
                                 int read;
-                                while ((read = await input.ReadAsync(buffer, 0, buffer.Length, cancellationToken)) > 0)
+                                while (remaining > 0 && (read = await input.ReadAsync(buffer, 0, (int)Math.Min(buffer.Length, remaining), cancellationToken)) > 0)
                                 {
                                     await ssl.WriteAsync(buffer, 0, read, cancellationToken);
+                                    remaining -= read;
                                     sentBytes += read;
                                     ReportProgress(new TeleporterTransferProgress
                                     {
@@ -328,6 +333,11 @@ namespace Toolbox
                                         BytesCompleted = sentBytes,
                                         TotalBytes = summary.TotalBytes
                                     }, false, ref lastProgress);
+                                }
+
+                                if (remaining > 0)
+                                {
+                                    throw new IOException(file.RelativePath + " became shorter while it was being sent.");
                                 }
                             }
                         }
@@ -614,7 +624,8 @@ namespace Toolbox
                     var relativePath = await ReadStringAsync(ssl, cancellationToken);
                     var length = await ReadInt64Async(ssl, cancellationToken);
                     var lastWriteTicks = await ReadInt64Async(ssl, cancellationToken);
-                    if (length < 0)
+                    // The declared lengths may add up to no more than the total the user accepted.
+                    if (length < 0 || length > totalBytes - receivedBytes)
                     {
                         throw new InvalidDataException("The incoming file length was invalid.");
                     }

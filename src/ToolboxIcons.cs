@@ -9,7 +9,7 @@ namespace Toolbox
     internal static class ToolboxIcons
     {
         private static readonly Color JotpadColor = Color.FromArgb(139, 92, 246);
-        private const uint StockIconComputer = 15;
+        private const uint StockIconComputer = 94;
         private const uint StockIconInfoIcon = 256;
         private const uint StockIconInfoSmallIcon = 1;
 

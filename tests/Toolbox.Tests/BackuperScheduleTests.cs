@@ -19,7 +19,7 @@ namespace Toolbox.Tests
         {
             WaitOutMinuteEnd();
             DateTime now = DateTime.Now;
-            SaveBackups(Backup("Due", BackuperScheduleKind.Daily, now), Backup("Ahead", BackuperScheduleKind.Daily, now.AddMinutes(2)));
+            SaveBackups(Backup("Due", BackuperScheduleKind.Daily, now), Backup("Ahead", BackuperScheduleKind.Daily, now.AddMinutes(2)), Backup("Hourly", BackuperScheduleKind.Hourly, now));
 
             Assert.True(await BackuperService.RunDueBackupsOnceAsync());
 
@@ -27,6 +27,7 @@ namespace Toolbox.Tests
             Assert.Equal(BackuperRunStatus.Completed, backups[0].History.Single().Status);
             Assert.Empty(backups[1].History);
             Assert.Null(backups[1].LastRunAt);
+            Assert.Equal(BackuperRunStatus.Completed, backups[2].History.Single().Status);
             SaveBackups();
         }
 

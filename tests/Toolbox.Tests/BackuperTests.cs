@@ -81,6 +81,17 @@ namespace Toolbox.Tests
         }
 
         [Fact]
+        public void SourcesWithTheSameFolderNameKeepTheirOwnFolders()
+        {
+            Write("Work/Docs/readme.txt", "work");
+            _backup.Sources.Add(new BackuperSource { Path = Path.Combine(_root, "Work", "Docs"), Enabled = true });
+            BackuperRunResult result = Run();
+            Assert.True(result.Succeeded, result.Message);
+            Assert.Equal("hello", File.ReadAllText(Path.Combine(result.RunPath, "Docs", "readme.txt")));
+            Assert.Equal("work", File.ReadAllText(Path.Combine(result.RunPath, "Docs (2)", "readme.txt")));
+        }
+
+        [Fact]
         public void DryRunWritesNothing()
         {
             BackuperRunResult result = Run(true);

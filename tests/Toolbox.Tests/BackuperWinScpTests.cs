@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace Toolbox.Tests
@@ -41,6 +44,64 @@ namespace Toolbox.Tests
         public void Dispose()
         {
             Directory.Delete(_root, true);
+        }
+
+        [Fact]
+        public void DestinationFormSavesOnlyValuesThatPassedTheirTest()
+        {
+            SynchronizationContext previous = SynchronizationContext.Current;
+            using (BackuperDestinationForm form = new BackuperDestinationForm(null))
+            {
+                Func<string, Control> control = name => (Control)typeof(BackuperDestinationForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+                Action<string> click = name => typeof(BackuperDestinationForm).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { null, EventArgs.Empty });
+                // The test's result comes back through this context, as through the window's
+                // message loop, so it is applied only when the test runs the queued continuation.
+                QueuedContext context = new QueuedContext();
+                SynchronizationContext.SetSynchronizationContext(context);
+                try
+                {
+                    ((ComboBox)control("_kindInput")).SelectedIndex = 2;
+                    control("_nameInput").Text = "Site";
+                    control("_endpointInput").Text = "test site";
+                    control("_remoteFolderInput").Text = "/backups";
+                    control("_clientPathInput").Text = _client;
+
+                    // The name is edited while WinSCP.com still runs the test: its late pass must
+                    // not enable Save.
+                    click("TestButton_Click");
+                    control("_nameInput").Text = "Site 2";
+                    context.RunNext();
+                    Assert.False(control("_saveButton").Enabled);
+
+                    click("TestButton_Click");
+                    context.RunNext();
+                    Assert.True(control("_saveButton").Enabled, control("_testLabel").Text);
+                    click("SaveButton_Click");
+                    Assert.Equal(DialogResult.OK, form.DialogResult);
+                    Assert.Equal(new[] { "Site 2", "test site", "/backups", _client }, new[] { form.Destination.Name, form.Destination.Endpoint, form.Destination.RemoteFolder, form.Destination.ClientPath });
+                }
+                finally
+                {
+                    SynchronizationContext.SetSynchronizationContext(previous);
+                }
+            }
+        }
+
+        private sealed class QueuedContext : SynchronizationContext
+        {
+            private readonly BlockingCollection<Action> _posted = new BlockingCollection<Action>();
+
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                _posted.Add(() => callback(state));
+            }
+
+            internal void RunNext()
+            {
+                Action next;
+                Assert.True(_posted.TryTake(out next, TimeSpan.FromSeconds(30)));
+                next();
+            }
         }
 
         [Fact]

@@ -26,6 +26,8 @@ namespace Toolbox.Tests
             new Random(9).NextBytes(content);
             File.WriteAllBytes(source, content);
             string destination = Path.Combine(root, "inbox");
+            string log = Path.Combine(root, "app.log");
+            File.WriteAllText(log, "first line\n");
 
             using (TeleporterService receiver = new TeleporterService())
             using (TeleporterService sender = new TeleporterService())
@@ -34,6 +36,11 @@ namespace Toolbox.Tests
                 receiver.IncomingTransferRequested += request =>
                 {
                     offer = request.Offer;
+                    if (offer.Name == "app.log")
+                    {
+                        File.AppendAllText(log, "written later\n");
+                    }
+
                     request.Accept(destination);
                 };
                 receiver.Start();
@@ -43,6 +50,10 @@ namespace Toolbox.Tests
                 Assert.Equal("report.bin", offer.Name);
                 Assert.Equal(1, offer.FileCount);
                 Assert.Equal(content, File.ReadAllBytes(Path.Combine(destination, "report.bin")));
+
+                // A log still being written grows while the receiver decides: it arrives as offered.
+                Assert.True(sender.SendAsync(log, PeerOf(receiver), CancellationToken.None).Wait(TimeSpan.FromSeconds(30)));
+                Assert.Equal("first line\n", File.ReadAllText(Path.Combine(destination, "app.log")));
             }
         }
 
