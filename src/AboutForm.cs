@@ -312,11 +312,11 @@ namespace Toolbox
 
             using (SolidBrush accentBrush = new SolidBrush(Color.FromArgb(14, 165, 233)))
             using (SolidBrush whiteBrush = new SolidBrush(Color.White))
-            using (Pen blueGlowPen = new Pen(Color.FromArgb(125, 211, 252), 3f))
+            using (Pen handlePen = new Pen(Color.FromArgb(125, 211, 252), 3f))
             {
                 e.Graphics.FillRoundedRectangle(accentBrush, new RectangleF(28, 28, 56, 56), 12);
-                e.Graphics.DrawLine(blueGlowPen, 43, 28, 43, 20);
-                e.Graphics.DrawLine(blueGlowPen, 69, 28, 69, 20);
+                e.Graphics.DrawLine(handlePen, 43, 28, 43, 20);
+                e.Graphics.DrawLine(handlePen, 69, 28, 69, 20);
                 e.Graphics.FillRectangle(whiteBrush, 28, 43, 56, 7);
                 e.Graphics.FillRectangle(accentBrush, 53, 54, 7, 7);
             }

@@ -64,18 +64,18 @@ namespace Toolbox
             TextRenderer.DrawText(e.Graphics, Text, Font, labelRect, ForeColor, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             // The track is 38×18 and never starts left of x 48, so it stays clear of the label.
             // For example, Width 100 puts it at x 58, and any width under 90 pins it at 48.
-            var thumb = new RectangleF(Math.Max(48, Width - 42), 5, 38, 18);
+            var trackRect = new RectangleF(Math.Max(48, Width - 42), 5, 38, 18);
             using (var track = new SolidBrush(Checked ? Color.FromArgb(34, 197, 94) : Color.FromArgb(71, 85, 105)))
             using (var outline = new Pen(Color.FromArgb(226, 232, 240), 1))
             using (var knob = new SolidBrush(Color.White))
             using (var knobOutline = new Pen(Color.FromArgb(203, 213, 225), 1))
             {
-                e.Graphics.FillRoundedRectangle(track, thumb, 9);
-                e.Graphics.DrawRoundedRectangle(outline, thumb, 9);
+                e.Graphics.FillRoundedRectangle(track, trackRect, 9);
+                e.Graphics.DrawRoundedRectangle(outline, trackRect, 9);
                 // The knob is 12 pixels. With the track at x 58 (right edge 96) it sits at x 61
                 // when off and x 79 when on.
-                float knobX = Checked ? thumb.Right - 17 : thumb.Left + 3;
-                var knobRect = new RectangleF(knobX, thumb.Top + 3, 12, 12);
+                float knobX = Checked ? trackRect.Right - 17 : trackRect.Left + 3;
+                var knobRect = new RectangleF(knobX, trackRect.Top + 3, 12, 12);
                 e.Graphics.FillEllipse(knob, knobRect);
                 e.Graphics.DrawEllipse(knobOutline, knobRect);
             }

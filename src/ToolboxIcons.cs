@@ -528,8 +528,8 @@ namespace Toolbox
             using (var shellAccent = new SolidBrush(Color.FromArgb(147, 197, 253)))
             using (var shellBorder = new Pen(Color.FromArgb(30, 64, 175), 1.5f))
             using (var dataPen = new Pen(Color.White, 1.6f))
-            using (var arrowFill = new SolidBrush(Color.FromArgb(22, 163, 74)))
-            using (var arrowPen = new Pen(Color.White, 1.2f))
+            using (var badgeBrush = new SolidBrush(Color.FromArgb(22, 163, 74)))
+            using (var badgeBorder = new Pen(Color.White, 1.2f))
             using (var syncPen = new Pen(Color.White, 1.5f))
             {
                 var hardDiskRect = new RectangleF(3f, 8f, 24f, 19f);
@@ -541,9 +541,9 @@ namespace Toolbox
 
                 // This badge uses the same rectangle as the encrypt and decrypt badge, so both
                 // overlays sit in the same corner.
-                var arrowRect = new RectangleF(18f, 16f, 13f, 13f);
-                graphics.FillEllipse(arrowFill, arrowRect);
-                graphics.DrawEllipse(arrowPen, arrowRect);
+                var badgeRect = new RectangleF(18f, 16f, 13f, 13f);
+                graphics.FillEllipse(badgeBrush, badgeRect);
+                graphics.DrawEllipse(badgeBorder, badgeRect);
                 // The arc starts at -55 degrees and sweeps 230 degrees clockwise. The two lines
                 // that follow form an arrowhead at (27.5, 19), near the arc's start.
                 graphics.DrawArc(syncPen, 21, 19, 7, 7, -55, 230);
@@ -554,24 +554,24 @@ namespace Toolbox
 
         private static void DrawTeleporter(Graphics graphics)
         {
-            using (var pedLeftPad = new SolidBrush(Color.FromArgb(186, 230, 253)))
-            using (var pedRightPad = new SolidBrush(Color.FromArgb(191, 219, 254)))
-            using (var pedBody = new Pen(Color.FromArgb(30, 64, 175), 1.5f))
-            using (var pedFront = new SolidBrush(Color.White))
+            using (var leftPadBrush = new SolidBrush(Color.FromArgb(186, 230, 253)))
+            using (var rightPadBrush = new SolidBrush(Color.FromArgb(191, 219, 254)))
+            using (var padBorder = new Pen(Color.FromArgb(30, 64, 175), 1.5f))
+            using (var screenBrush = new SolidBrush(Color.White))
             using (var beamPen = new Pen(Color.FromArgb(22, 163, 74), 2.2f))
             {
                 // The pads span x = 2 to 12 and 20 to 30. The beams run from x = 11 to 21 across
                 // the gap between them, touching each pad's border.
                 var leftPad = new RectangleF(2f, 8f, 10f, 14f);
                 var rightPad = new RectangleF(20f, 8f, 10f, 14f);
-                GraphicsExtensions.FillRoundedRectangle(graphics, pedLeftPad, leftPad, 2.5f);
-                GraphicsExtensions.DrawRoundedRectangle(graphics, pedBody, leftPad, 2.5f);
-                GraphicsExtensions.FillRoundedRectangle(graphics, pedRightPad, rightPad, 2.5f);
-                GraphicsExtensions.DrawRoundedRectangle(graphics, pedBody, rightPad, 2.5f);
-                graphics.FillRectangle(pedFront, 4, 11, 6, 4);
-                graphics.FillRectangle(pedFront, 22, 11, 6, 4);
-                graphics.FillRectangle(pedLeftPad, 5, 17, 4, 2);
-                graphics.FillRectangle(pedRightPad, 23, 17, 4, 2);
+                GraphicsExtensions.FillRoundedRectangle(graphics, leftPadBrush, leftPad, 2.5f);
+                GraphicsExtensions.DrawRoundedRectangle(graphics, padBorder, leftPad, 2.5f);
+                GraphicsExtensions.FillRoundedRectangle(graphics, rightPadBrush, rightPad, 2.5f);
+                GraphicsExtensions.DrawRoundedRectangle(graphics, padBorder, rightPad, 2.5f);
+                graphics.FillRectangle(screenBrush, 4, 11, 6, 4);
+                graphics.FillRectangle(screenBrush, 22, 11, 6, 4);
+                graphics.FillRectangle(leftPadBrush, 5, 17, 4, 2);
+                graphics.FillRectangle(rightPadBrush, 23, 17, 4, 2);
                 // The upper beam points right, with its head at (21, 11). The lower beam points
                 // left, with its head at (11, 19).
                 graphics.DrawLine(beamPen, 11, 11, 21, 11);
