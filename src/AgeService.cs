@@ -121,8 +121,8 @@ namespace Toolbox
                 return Path.GetFullPath(configured);
             }
 
-            var repoExecutable = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "age.exe");
-            if (File.Exists(repoExecutable)) return repoExecutable;
+            var appFolderExecutable = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "age.exe");
+            if (File.Exists(appFolderExecutable)) return appFolderExecutable;
 
             var nestedExecutable = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Tools", "age.exe");
             if (File.Exists(nestedExecutable)) return nestedExecutable;
@@ -262,17 +262,17 @@ namespace Toolbox
 
         private static bool RunAgeProcess(string executable, string arguments, string outputPath, out string error)
         {
-            var tempDirectory = Path.GetDirectoryName(outputPath);
+            var outputDirectory = Path.GetDirectoryName(outputPath);
             // The temp file sits in the output's own folder. File.Replace and File.Move then stay
             // on one volume, and a failed run leaves no partial file at outputPath.
-            var tempOutputPath = Path.Combine(tempDirectory, ".toolbox-age-" + Guid.NewGuid().ToString("N") + ".tmp");
+            var tempOutputPath = Path.Combine(outputDirectory, ".toolbox-age-" + Guid.NewGuid().ToString("N") + ".tmp");
             try
             {
                 var startInfo = new ProcessStartInfo
                 {
                     FileName = executable,
                     Arguments = arguments.Replace(QuoteArgument(outputPath), QuoteArgument(tempOutputPath)),
-                    WorkingDirectory = tempDirectory,
+                    WorkingDirectory = outputDirectory,
                     UseShellExecute = false,
                     CreateNoWindow = true,
                     RedirectStandardError = true

@@ -482,10 +482,10 @@ namespace Toolbox
             string candidatePath = _loadedPath;
             if (!File.Exists(candidatePath))
             {
-                string legacyPath = GetAlternateJotpadPath();
-                if (File.Exists(legacyPath))
+                string alternatePath = GetAlternateJotpadPath();
+                if (File.Exists(alternatePath))
                 {
-                    candidatePath = legacyPath;
+                    candidatePath = alternatePath;
                 }
             }
 
