@@ -22,7 +22,7 @@ namespace Toolbox
         /// One field serves both the check and the download, so closing the form cancels whichever
         /// is running.
         /// </summary>
-        private CancellationTokenSource _updateCheckCancellation;
+        private CancellationTokenSource _updateCancellation;
         private UpdateInfo _availableUpdate;
 
         internal AboutForm(
@@ -145,9 +145,9 @@ namespace Toolbox
 
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
-            if (_updateCheckCancellation != null)
+            if (_updateCancellation != null)
             {
-                _updateCheckCancellation.Cancel();
+                _updateCancellation.Cancel();
             }
 
             base.OnFormClosed(e);
@@ -165,7 +165,7 @@ namespace Toolbox
 
             CancellationTokenSource cancellation = new CancellationTokenSource();
             // This is stored so OnFormClosed can cancel the request.
-            _updateCheckCancellation = cancellation;
+            _updateCancellation = cancellation;
 
             try
             {
@@ -218,9 +218,9 @@ namespace Toolbox
 
                 // A later request may have replaced the field, so it is cleared only if it still
                 // holds this request's source.
-                if (ReferenceEquals(_updateCheckCancellation, cancellation))
+                if (ReferenceEquals(_updateCancellation, cancellation))
                 {
-                    _updateCheckCancellation = null;
+                    _updateCancellation = null;
                 }
 
                 cancellation.Dispose();
@@ -242,7 +242,7 @@ namespace Toolbox
             _updateStatusLabel.Text = "Downloading and preparing the update...";
 
             CancellationTokenSource cancellation = new CancellationTokenSource();
-            _updateCheckCancellation = cancellation;
+            _updateCancellation = cancellation;
 
             try
             {
@@ -274,9 +274,9 @@ namespace Toolbox
                     _checkForUpdatesButton.Enabled = true;
                 }
 
-                if (ReferenceEquals(_updateCheckCancellation, cancellation))
+                if (ReferenceEquals(_updateCancellation, cancellation))
                 {
-                    _updateCheckCancellation = null;
+                    _updateCancellation = null;
                 }
 
                 cancellation.Dispose();
