@@ -81,7 +81,7 @@ namespace Toolbox
         {
             lock (SyncRoot)
             {
-                Properties.Settings.Default.BackuperBackupsJson = Serialize<List<BackuperDefinition>>(backups == null ? new List<BackuperDefinition>() : backups.ToList());
+                Properties.Settings.Default.BackuperBackupsJson = Serialize(backups == null ? new List<BackuperDefinition>() : backups.ToList());
                 Properties.Settings.Default.Save();
             }
 
@@ -92,7 +92,7 @@ namespace Toolbox
         {
             lock (SyncRoot)
             {
-                Properties.Settings.Default.BackuperDestinationsJson = Serialize<List<BackuperDestination>>(destinations == null ? new List<BackuperDestination>() : destinations.ToList());
+                Properties.Settings.Default.BackuperDestinationsJson = Serialize(destinations == null ? new List<BackuperDestination>() : destinations.ToList());
                 Properties.Settings.Default.Save();
             }
 
@@ -600,7 +600,7 @@ namespace Toolbox
                     SizeBytes = size,
                     Compressed = backup.CompressBackup,
                     Encrypted = backup.EncryptWithAge,
-                    DirectoryInfo = files.Select(delegate(BackupFile item) { return GetBackupRelativePath(item.SourceRoot, item.Path); }).ToList()
+                    RelativePaths = files.Select(delegate(BackupFile item) { return GetBackupRelativePath(item.SourceRoot, item.Path); }).ToList()
                 };
                 WriteBackupContents(backup, files, runPath, runName, manifest, 95, string.Empty, progress, token);
 
@@ -647,7 +647,7 @@ namespace Toolbox
                     SizeBytes = size,
                     Compressed = backup.CompressBackup,
                     Encrypted = backup.EncryptWithAge,
-                    DirectoryInfo = files.Select(delegate(BackupFile item) { return GetBackupRelativePath(item.SourceRoot, item.Path); }).ToList()
+                    RelativePaths = files.Select(delegate(BackupFile item) { return GetBackupRelativePath(item.SourceRoot, item.Path); }).ToList()
                 };
                 string contentEntry = WriteBackupContents(backup, files, runPath, runName, manifest, 70, "Staging: ", progress, token);
                 // Staging uses progress up to 70 percent; upload and retention use the rest.
@@ -694,7 +694,7 @@ namespace Toolbox
                     SizeBytes = size,
                     Compressed = backup.CompressBackup,
                     Encrypted = backup.EncryptWithAge,
-                    DirectoryInfo = files.Select(delegate(BackupFile item) { return GetBackupRelativePath(item.SourceRoot, item.Path); }).ToList()
+                    RelativePaths = files.Select(delegate(BackupFile item) { return GetBackupRelativePath(item.SourceRoot, item.Path); }).ToList()
                 };
                 WriteBackupContents(backup, files, runPath, runName, manifest, 70, "Staging: ", progress, token);
                 SetRuntimeState(backup, BackuperRunStatus.Running, 75, "Uploading to Google Drive...");
@@ -1294,7 +1294,7 @@ namespace Toolbox
                 if (TryReadRunManifest(folder.FullName, out manifest, out error))
                 {
                     // The file count comes from the manifest's path list, not its Files field.
-                    entry.Files = manifest.DirectoryInfo == null ? 0 : manifest.DirectoryInfo.Count;
+                    entry.Files = manifest.RelativePaths == null ? 0 : manifest.RelativePaths.Count;
                     entry.SizeBytes = manifest.SizeBytes;
                     entry.CompletedAt = manifest.CompletedAt == default(DateTime) ? startedAt : manifest.CompletedAt;
                 }
@@ -1438,7 +1438,7 @@ namespace Toolbox
                 }
 
                 string archivePath = FindArchivePath(runPath);
-                int expected = manifest.DirectoryInfo == null ? 0 : manifest.DirectoryInfo.Count;
+                int expected = manifest.RelativePaths == null ? 0 : manifest.RelativePaths.Count;
                 int actual = 0;
                 long size = 0;
 
@@ -1600,10 +1600,10 @@ namespace Toolbox
                 else
                 {
                     bool deleteArchive;
-                    string archive = PrepareArchiveForRead(archivePath, out deleteArchive);
+                    string readablePath = PrepareArchiveForRead(archivePath, out deleteArchive);
                     try
                     {
-                        using (ZipArchive zip = ZipFile.OpenRead(archive))
+                        using (ZipArchive zip = ZipFile.OpenRead(readablePath))
                         {
                             List<ZipArchiveEntry> entries = zip.Entries.Where(delegate(ZipArchiveEntry entry)
                             {
@@ -1652,7 +1652,7 @@ namespace Toolbox
                     {
                         if (deleteArchive)
                         {
-                            TryDeleteFile(archive);
+                            TryDeleteFile(readablePath);
                         }
                     }
                 }
@@ -2243,8 +2243,9 @@ namespace Toolbox
         }
 
         /// <summary>
-        /// Written into every run as manifest.json. DirectoryInfo holds each file's path relative
-        /// to its source root; verification and discovery count its entries.
+        /// Written into every run as manifest.json. RelativePaths (stored as "DirectoryInfo") holds
+        /// each file's path relative to its source root; verification and discovery count its
+        /// entries.
         /// </summary>
         [DataContract]
         private sealed class BackuperManifest
@@ -2267,8 +2268,8 @@ namespace Toolbox
             internal bool Compressed { get; set; }
             [DataMember]
             internal bool Encrypted { get; set; }
-            [DataMember]
-            internal List<string> DirectoryInfo { get; set; }
+            [DataMember(Name = "DirectoryInfo")]
+            internal List<string> RelativePaths { get; set; }
         }
 
         /// <summary>
