@@ -33,7 +33,7 @@ namespace Toolbox
 
         private CancellationTokenSource _lifetimeCancellation;
         private TcpListener _listener;
-        private UdpClient _discoveryReceiver;
+        private UdpClient _discoveryClient;
         private X509Certificate2 _certificate;
         private int _transferPort;
         private bool _isRunning;
@@ -92,13 +92,13 @@ namespace Toolbox
                 _listener = new TcpListener(IPAddress.Any, 0);
                 _listener.Start();
                 _transferPort = ((IPEndPoint)_listener.LocalEndpoint).Port;
-                _discoveryReceiver = new UdpClient(AddressFamily.InterNetwork);
+                _discoveryClient = new UdpClient(AddressFamily.InterNetwork);
                 // Both options must be set before Bind, so that more than one process on this
                 // machine can bind the shared discovery port.
-                _discoveryReceiver.Client.ExclusiveAddressUse = false;
-                _discoveryReceiver.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-                _discoveryReceiver.Client.Bind(new IPEndPoint(IPAddress.Any, DiscoveryPort));
-                _discoveryReceiver.EnableBroadcast = true;
+                _discoveryClient.Client.ExclusiveAddressUse = false;
+                _discoveryClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                _discoveryClient.Client.Bind(new IPEndPoint(IPAddress.Any, DiscoveryPort));
+                _discoveryClient.EnableBroadcast = true;
                 _lifetimeCancellation = new CancellationTokenSource();
                 _isRunning = true;
 
@@ -122,7 +122,7 @@ namespace Toolbox
         {
             CancellationTokenSource cancellation;
             TcpListener listener;
-            UdpClient discoveryReceiver;
+            UdpClient discoveryClient;
             X509Certificate2 certificate;
 
             lock (_sync)
@@ -135,12 +135,12 @@ namespace Toolbox
                 _isRunning = false;
                 cancellation = _lifetimeCancellation;
                 listener = _listener;
-                discoveryReceiver = _discoveryReceiver;
+                discoveryClient = _discoveryClient;
                 certificate = _certificate;
 
                 _lifetimeCancellation = null;
                 _listener = null;
-                _discoveryReceiver = null;
+                _discoveryClient = null;
                 _certificate = null;
                 _transferPort = 0;
                 _peers.Clear();
@@ -157,9 +157,9 @@ namespace Toolbox
                 listener.Stop();
             }
 
-            if (discoveryReceiver != null)
+            if (discoveryClient != null)
             {
-                discoveryReceiver.Close();
+                discoveryClient.Close();
             }
 
             if (certificate != null)
@@ -770,7 +770,7 @@ namespace Toolbox
             {
                 try
                 {
-                    var result = await _discoveryReceiver.ReceiveAsync();
+                    var result = await _discoveryClient.ReceiveAsync();
                     ProcessAnnouncement(result.Buffer, result.RemoteEndPoint.Address);
                 }
                 catch (ObjectDisposedException)
@@ -858,8 +858,8 @@ namespace Toolbox
 
         private async Task SendAnnouncementAsync(CancellationToken cancellationToken)
         {
-            var receiver = _discoveryReceiver;
-            if (receiver == null)
+            var client = _discoveryClient;
+            if (client == null)
             {
                 return;
             }
@@ -876,7 +876,7 @@ namespace Toolbox
             var data = Encoding.UTF8.GetBytes(text);
             foreach (var broadcastAddress in GetDiscoveryBroadcastAddresses())
             {
-                await receiver.SendAsync(data, data.Length, new IPEndPoint(broadcastAddress, DiscoveryPort));
+                await client.SendAsync(data, data.Length, new IPEndPoint(broadcastAddress, DiscoveryPort));
             }
         }
 
