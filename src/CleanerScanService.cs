@@ -106,7 +106,7 @@ namespace Toolbox
     internal static class CleanerScanService
     {
         private const int MaximumResultsPerCategory = 2500;
-        private const int TempProgressBatchSize = 100;
+        private const int FileProgressBatchSize = 100;
         private const int LargeFileProgressBatchSize = 200;
         private const int DuplicateProgressBatchSize = 100;
         private const int DuplicateGroupProgressBatchSize = 10;
@@ -192,7 +192,7 @@ namespace Toolbox
                 scanned++;
                 // Progress is sent every 100 files and once on the last file. ToList hands the
                 // receiver a separate copy, so the list still being filled is never shared.
-                if (scanned % TempProgressBatchSize == 0 || scanned == files.Count)
+                if (scanned % FileProgressBatchSize == 0 || scanned == files.Count)
                     SetProgress(progress, CleanerCategory.TempCache, "Checking " + Path.GetFileName(file), scanned, files.Count, categoryIndex, categoryCount, items.ToList());
                 // Stops the scan once the cap is reached, so the final report can show fewer files
                 // scanned than were listed.
@@ -219,7 +219,7 @@ namespace Toolbox
                     items.Add(item);
                 }
                 scanned++;
-                if (scanned % TempProgressBatchSize == 0 || scanned == files.Count)
+                if (scanned % FileProgressBatchSize == 0 || scanned == files.Count)
                     SetProgress(progress, CleanerCategory.Downloads, "Reviewing " + Path.GetFileName(file), scanned, files.Count, categoryIndex, categoryCount, items.ToList());
                 if (items.Count >= MaximumResultsPerCategory) break;
             }
@@ -277,7 +277,7 @@ namespace Toolbox
                     group.Add(path);
                 }
                 scanned++;
-                if (scanned % TempProgressBatchSize == 0 || scanned == files.Count)
+                if (scanned % FileProgressBatchSize == 0 || scanned == files.Count)
                     SetProgress(progress, CleanerCategory.DuplicateFiles, "Comparing " + Path.GetFileName(path), scanned, files.Count, categoryIndex, categoryCount);
             }
 
