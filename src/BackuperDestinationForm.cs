@@ -321,7 +321,7 @@ namespace Toolbox
             // test no longer applies.
             DirtyControl_Changed(sender, e);
             _testButton.Enabled = supported;
-            _connectButton.Enabled = google ? true : false;
+            _connectButton.Enabled = google;
             // This runs after DirtyControl_Changed so the red unsupported message replaces its
             // generic text.
             if (!supported)
