@@ -124,8 +124,8 @@ namespace Toolbox
 
         private void UpdateBrowseState()
         {
-            // Browse applies only to the Application kind (index 1).
-            _browseButton.Enabled = _kindInput.SelectedIndex == 1;
+            // Browse applies only to the Application kind.
+            _browseButton.Enabled = _kindInput.SelectedIndex == (int)TrayLinkKind.Application;
         }
 
         private void UpdateIconPreview()
