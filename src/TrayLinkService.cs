@@ -115,7 +115,6 @@ namespace Toolbox
             {
                 var cached = LoadCachedWebsiteIcon(link);
                 if (cached != null) return cached;
-                HasWebsiteIconAttempt(link);
                 return ToolboxIcons.CreateToolboxGlyph();
             }
             return ToolboxIcons.CreateToolboxGlyph();
