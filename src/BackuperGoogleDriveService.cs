@@ -150,7 +150,7 @@ namespace Toolbox
                 string typedId = GetFolderId(destination);
                 if (typedId.Length > 0)
                 {
-                    DriveFile folder = ReadFile(Send(HttpMethod.Get, DriveAddress("/drive/v3/files/" + Uri.EscapeDataString(typedId) + "?fields=id,name,mimeType"), accessToken, null, true, token));
+                    DriveFile folder = ParseDriveFile(Send(HttpMethod.Get, DriveAddress("/drive/v3/files/" + Uri.EscapeDataString(typedId) + "?fields=id,name,mimeType"), accessToken, null, true, token));
                     if (folder != null && folder.MimeType == FolderMimeType)
                     {
                         return new GoogleDriveFolderSelection { Id = folder.Id, Name = folder.Name };
@@ -315,7 +315,7 @@ namespace Toolbox
         {
             DriveFile metadata = new DriveFile { Name = name, MimeType = FolderMimeType, Parents = new List<string> { parentId } };
             StringContent content = new StringContent(BackuperService.Serialize(metadata), Encoding.UTF8, "application/json");
-            return ReadFile(Send(HttpMethod.Post, DriveAddress("/drive/v3/files?fields=id,name"), accessToken, content, false, token)).Id;
+            return ParseDriveFile(Send(HttpMethod.Post, DriveAddress("/drive/v3/files?fields=id,name"), accessToken, content, false, token)).Id;
         }
 
         /// <summary>
@@ -345,7 +345,7 @@ namespace Toolbox
             StreamContent content = new StreamContent(data);
             content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
             body.Add(content);
-            return ReadFile(Send(HttpMethod.Post, DriveAddress("/upload/drive/v3/files?uploadType=multipart&fields=id"), accessToken, body, false, token)).Id;
+            return ParseDriveFile(Send(HttpMethod.Post, DriveAddress("/upload/drive/v3/files?uploadType=multipart&fields=id"), accessToken, body, false, token)).Id;
         }
 
         /// <summary>
@@ -511,7 +511,7 @@ namespace Toolbox
             return BackuperService.Deserialize<Dictionary<string, string>>(Properties.Settings.Default.BackuperGoogleDriveTokens) ?? new Dictionary<string, string>();
         }
 
-        private static DriveFile ReadFile(string json)
+        private static DriveFile ParseDriveFile(string json)
         {
             DriveFile file = json == null ? null : BackuperService.Deserialize<DriveFile>(json);
             if (json != null && (file == null || string.IsNullOrEmpty(file.Id)))
