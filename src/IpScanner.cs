@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Windows.Forms;
 
 namespace Toolbox
 {
